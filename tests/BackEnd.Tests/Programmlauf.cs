@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace DraveNex.Tests
+{
+    /// <summary>
+    /// Startet eines der beiden Programme in einem Terminal (script), tippt die Tasten ein
+    /// und liefert die Bildschirmausgabe. HOME ist ein eigener Ordner des Tests mit Desktop.
+    /// </summary>
+    public class Programmlauf
+    {
+        public const string MireRel = "001_MireRel/src/source-files/MireRel/bin/{0}/net10.0/MireRel.dll";
+        public const string QuasaTix = "002_QuasaTix/src/QuasaTix/bin/{0}/net10.0/QuasaTix.dll";
+
+        public static readonly string Wurzel = FindeWurzel();
+
+        public string Home { get; } = Path.Combine(Path.GetTempPath(), "backend-test-" + Guid.NewGuid().ToString("N"));
+        public string Ausgabe { get; private set; }
+
+        public string Berichtsordner(string mandant)
+        {
+            return Path.Combine(Home, "Desktop", "Amazon Promotion", mandant);
+        }
+
+        public Programmlauf(string programm, string tasten)
+        {
+            Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
+            var konfiguration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            var dll = Path.Combine(Wurzel, string.Format(programm, konfiguration));
+
+            var start = new ProcessStartInfo("script", $"-qec \"dotnet '{dll}'\" /dev/null")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            start.Environment["HOME"] = Home;
+
+            using (var prozess = Process.Start(start))
+            {
+                var lesen = prozess.StandardOutput.ReadToEndAsync();
+                prozess.StandardInput.Write(tasten);
+                prozess.StandardInput.Flush();
+                if (!prozess.WaitForExit(180000))
+                {
+                    prozess.Kill(true);
+                }
+                prozess.StandardInput.Close();
+                Ausgabe = lesen.Result;
+            }
+        }
+
+        private static string FindeWurzel()
+        {
+            var ordner = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(ordner.FullName, "BackEnd.slnx")))
+            {
+                ordner = ordner.Parent;
+            }
+            return ordner.FullName;
+        }
+    }
+}
