@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace DraveNex.Tests
 {
@@ -18,9 +19,15 @@ namespace DraveNex.Tests
         public string Home { get; } = Path.Combine(Path.GetTempPath(), "backend-test-" + Guid.NewGuid().ToString("N"));
         public string Ausgabe { get; private set; }
 
-        public string Berichtsordner(string mandant)
+        public string Berichtsordner => Path.Combine(Home, "Desktop", "Amazon Promotion", "Standard");
+
+        /// <summary>Die Namen der Berichte des Mandanten Standard, ohne Datenbank und Zeitpunkt.</summary>
+        public string[] Berichte => Directory.GetFiles(Berichtsordner).Select(d => Path.GetFileName(d).Split("_eazybusiness_")[0]).OrderBy(n => n).ToArray();
+
+        /// <summary>Die Datenzeilen eines Berichts, ohne Kopfzeile.</summary>
+        public string[] Bericht(string name)
         {
-            return Path.Combine(Home, "Desktop", "Amazon Promotion", mandant);
+            return File.ReadAllLines(Directory.GetFiles(Berichtsordner, name + "_eazybusiness_*").Single()).Skip(1).ToArray();
         }
 
         public Programmlauf(string programm, string tasten)
@@ -36,6 +43,7 @@ namespace DraveNex.Tests
                 UseShellExecute = false,
             };
             start.Environment["HOME"] = Home;
+            start.Environment["DOTNET_SYSTEM_GLOBALIZATION_INVARIANT"] = "1";
 
             using (var prozess = Process.Start(start))
             {
