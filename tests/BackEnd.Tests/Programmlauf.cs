@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -16,23 +17,23 @@ namespace DraveNex.Tests
 
         public static readonly string Wurzel = FindeWurzel();
 
-        public string Home { get; } = Path.Combine(Path.GetTempPath(), "backend-test-" + Guid.NewGuid().ToString("N"));
+        private readonly Dictionary<string, string[]> berichte = new Dictionary<string, string[]>();
+
         public string Ausgabe { get; private set; }
 
-        public string Berichtsordner => Path.Combine(Home, "Desktop", "Amazon Promotion", "Standard");
-
         /// <summary>Die Namen der Berichte des Mandanten Standard, ohne Datenbank und Zeitpunkt.</summary>
-        public string[] Berichte => Directory.GetFiles(Berichtsordner).Select(d => Path.GetFileName(d).Split("_eazybusiness_")[0]).OrderBy(n => n).ToArray();
+        public string[] Berichte => berichte.Keys.OrderBy(n => n).ToArray();
 
         /// <summary>Die Datenzeilen eines Berichts, ohne Kopfzeile.</summary>
         public string[] Bericht(string name)
         {
-            return File.ReadAllLines(Directory.GetFiles(Berichtsordner, name + "_eazybusiness_*").Single()).Skip(1).ToArray();
+            return berichte[name].Skip(1).ToArray();
         }
 
         public Programmlauf(string programm, string tasten)
         {
-            Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
+            var home = Path.Combine(Path.GetTempPath(), "backend-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, "Desktop"));
             var konfiguration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var dll = Path.Combine(Wurzel, string.Format(programm, konfiguration));
 
@@ -42,7 +43,7 @@ namespace DraveNex.Tests
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
             };
-            start.Environment["HOME"] = Home;
+            start.Environment["HOME"] = home;
             start.Environment["DOTNET_SYSTEM_GLOBALIZATION_INVARIANT"] = "1";
 
             using (var prozess = Process.Start(start))
@@ -57,6 +58,13 @@ namespace DraveNex.Tests
                 prozess.StandardInput.Close();
                 Ausgabe = lesen.Result;
             }
+
+            var ordner = Path.Combine(home, "Desktop", "Amazon Promotion", "Standard");
+            foreach (var datei in Directory.Exists(ordner) ? Directory.GetFiles(ordner) : new string[0])
+            {
+                berichte[Path.GetFileName(datei).Split("_eazybusiness_")[0]] = File.ReadAllLines(datei);
+            }
+            Directory.Delete(home, true);
         }
 
         private static string FindeWurzel()
