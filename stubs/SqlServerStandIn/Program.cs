@@ -32,7 +32,7 @@ namespace DraveNex.StandIn
                         {
                             sitzung.Bedienen();
                         }
-                        catch (Exception ex) when (ex is System.IO.IOException || ex is System.IO.EndOfStreamException)
+                        catch (System.IO.IOException)
                         {
                             // Client hat die Verbindung geschlossen
                         }

@@ -184,9 +184,10 @@ namespace DraveNex.StandIn
             {
                 Verbindung(datenbank);
             }
-            catch (PostgresException ex) when (ex.SqlState == "28P01" || ex.SqlState == "28000")
+            catch (NpgsqlException ex)
             {
-                Fehler(18456, 14, $"Login failed for user '{benutzer}'.");
+                var abgewiesen = ex is PostgresException pg && (pg.SqlState == "28P01" || pg.SqlState == "28000");
+                Fehler(abgewiesen ? 18456 : 4060, 14, abgewiesen ? $"Login failed for user '{benutzer}'." : ex.Message);
                 Done(DoneFehler, 0);
                 Senden();
                 return false;
@@ -256,7 +257,7 @@ namespace DraveNex.StandIn
                     }
                 }
             }
-            catch (Exception ex) when (ex is PostgresException || ex is NpgsqlException || ex is InvalidOperationException)
+            catch (Exception ex)
             {
                 var meldung = ex is PostgresException pg ? pg.MessageText + (pg.Where == null ? "" : " (" + pg.Where + ")") : ex.Message;
                 Fehler(50000, 16, meldung);
