@@ -16,6 +16,7 @@ namespace DraveNex.Tests
 
             // tMandant wird aus der Datenbank master heraus in eazybusiness gelesen
             var lauf = new Programmlauf(programm, $"j{Wawi.Passwort}\rnn\r");
+            Wawi.Ausfuehren("DELETE FROM dbo.tmandant WHERE cdb = 'mandant2'");
 
             Assert.Contains("Sollen im Mandant Standard Amazon", lauf.Ausgabe);
             Assert.Contains("Sollen im Mandant Zweitmandant Amazon", lauf.Ausgabe);
