@@ -74,11 +74,6 @@ namespace DraveNex.StandIn
 
             foreach (var anweisung in anweisungen)
             {
-                if (anweisung is UseStatement use)
-                {
-                    schritte.Add(new Schritt { UseDatenbank = use.DatabaseName.Value.ToLowerInvariant() });
-                    continue;
-                }
                 var datenbank = umschreiber.fremdeDatenbanken
                     .Where(f => f.Key >= anweisung.FirstTokenIndex && f.Key <= anweisung.LastTokenIndex)
                     .Select(f => f.Value).FirstOrDefault();
@@ -191,12 +186,8 @@ namespace DraveNex.StandIn
             {
                 case SqlDataTypeOption.NVarChar:
                 case SqlDataTypeOption.VarChar:
-                case SqlDataTypeOption.NChar:
-                case SqlDataTypeOption.Char:
-                    return typ.Parameters.Any(p => p is MaxLiteral) ? "text" : "varchar" + parameter;
+                    return "varchar" + parameter;
                 case SqlDataTypeOption.DateTime:
-                case SqlDataTypeOption.DateTime2:
-                case SqlDataTypeOption.SmallDateTime:
                     return "timestamp";
                 case SqlDataTypeOption.Bit:
                 case SqlDataTypeOption.TinyInt:
@@ -338,8 +329,7 @@ namespace DraveNex.StandIn
             switch (anweisung)
             {
                 case IfStatement wenn:
-                    return "IF " + R(wenn.Predicate) + " THEN\n" + Prozedural(wenn.ThenStatement)
-                        + (wenn.ElseStatement == null ? "" : "ELSE\n" + Prozedural(wenn.ElseStatement)) + "END IF;\n";
+                    return "IF " + R(wenn.Predicate) + " THEN\n" + Prozedural(wenn.ThenStatement) + "END IF;\n";
                 case WhileStatement solange:
                     return "WHILE " + R(solange.Predicate) + " LOOP\n" + Prozedural(solange.Statement) + "END LOOP;\n";
                 case BeginEndBlockStatement block:
