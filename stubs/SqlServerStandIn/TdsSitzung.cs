@@ -312,10 +312,10 @@ namespace DraveNex.StandIn
                 Int(0);
                 UShort(0x0001);
                 var typ = typen[s];
-                if (typ == typeof(short) || typ == typeof(int) || typ == typeof(long))
+                if (Ganzzahl(typ) > 0)
                 {
                     Byte(0x26);
-                    Byte(typ == typeof(short) ? 2 : typ == typeof(int) ? 4 : 8);
+                    Byte(Ganzzahl(typ));
                 }
                 else if (typ == typeof(decimal))
                 {
@@ -352,13 +352,12 @@ namespace DraveNex.StandIn
         private void Wert(Type typ, int skala, object wert)
         {
             var leer = wert == null || wert is DBNull;
-            if (typ == typeof(short) || typ == typeof(int) || typ == typeof(long))
+            if (Ganzzahl(typ) > 0)
             {
-                var laenge = typ == typeof(short) ? 2 : typ == typeof(int) ? 4 : 8;
-                Byte(leer ? 0 : laenge);
+                Byte(leer ? 0 : Ganzzahl(typ));
                 if (!leer)
                 {
-                    antwort.Write(BitConverter.GetBytes(Convert.ToInt64(wert)), 0, laenge);
+                    antwort.Write(BitConverter.GetBytes(Convert.ToInt64(wert)), 0, Ganzzahl(typ));
                 }
             }
             else if (typ == typeof(decimal))
@@ -411,6 +410,12 @@ namespace DraveNex.StandIn
                 UShort(bytes.Length);
                 antwort.Write(bytes);
             }
+        }
+
+        /// <summary>Bytes einer INTN-Spalte für int2/int4/int8, sonst 0.</summary>
+        private static int Ganzzahl(Type typ)
+        {
+            return typ == typeof(short) ? 2 : typ == typeof(int) ? 4 : typ == typeof(long) ? 8 : 0;
         }
 
         private static decimal Skalieren(int stellen)
