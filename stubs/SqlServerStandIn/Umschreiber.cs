@@ -30,7 +30,7 @@ namespace DraveNex.StandIn
         private readonly IList<TSqlParserToken> tokens;
         private readonly string[] text;
         private readonly string[] anhang;
-        private readonly List<Ersetzung> ersetzungen = new List<Ersetzung>();
+        private readonly Dictionary<int, List<Ersetzung>> ersetzungen = new Dictionary<int, List<Ersetzung>>();
         private readonly HashSet<Ersetzung> aktiv = new HashSet<Ersetzung>();
         private readonly Dictionary<int, string> fremdeDatenbanken = new Dictionary<int, string>();
 
@@ -96,11 +96,10 @@ namespace DraveNex.StandIn
             switch (token.TokenType)
             {
                 case TSqlTokenType.Identifier:
+                case TSqlTokenType.Variable:
                     return Name(token.Text);
                 case TSqlTokenType.QuotedIdentifier:
                     return Name(token.Text.Substring(1, token.Text.Length - 2));
-                case TSqlTokenType.Variable:
-                    return Name(token.Text);
                 case TSqlTokenType.UnicodeStringLiteral:
                     return token.Text.Substring(1);
                 case TSqlTokenType.SingleLineComment:
@@ -120,7 +119,11 @@ namespace DraveNex.StandIn
 
         private void Ersetze(int von, int bis, Func<string> ersatz)
         {
-            ersetzungen.Add(new Ersetzung { Von = von, Bis = bis, Text = ersatz });
+            if (!ersetzungen.TryGetValue(von, out var amToken))
+            {
+                ersetzungen[von] = amToken = new List<Ersetzung>();
+            }
+            amToken.Add(new Ersetzung { Von = von, Bis = bis, Text = ersatz });
         }
 
         private void Ersetze(TSqlFragment fragment, Func<string> ersatz)
@@ -143,8 +146,8 @@ namespace DraveNex.StandIn
             var sb = new StringBuilder();
             for (int i = von; i <= bis;)
             {
-                var ersetzung = ersetzungen
-                    .Where(e => e.Von == i && e.Bis <= bis && !aktiv.Contains(e))
+                var ersetzung = ersetzungen.GetValueOrDefault(i, new List<Ersetzung>())
+                    .Where(e => e.Bis <= bis && !aktiv.Contains(e))
                     .OrderByDescending(e => e.Bis).FirstOrDefault();
                 if (ersetzung == null)
                 {
