@@ -355,6 +355,11 @@ namespace DraveNex.StandIn
                 case SetCommandStatement _:
                     // SET CONTEXT_INFO: der Stand-in hat keinen Trigger, der es liest
                     return "";
+                case PredicateSetStatement _:
+                case BeginTransactionStatement _:
+                case CommitTransactionStatement _:
+                    // SET XACT_ABORT ON, BEGIN/COMMIT TRANSACTION: der DO-Block läuft schon als eine Transaktion
+                    return "";
                 case ExecuteStatement ausfuehren:
                     return Aufruf(ausfuehren);
                 default:

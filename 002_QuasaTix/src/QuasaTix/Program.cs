@@ -469,6 +469,9 @@ SCHLIESSEN SIE DIESES FENSTER UNTER KEINEN UMSTÄNDEN!" + Environment.NewLine);
 				{
 					sqlCommand.CommandText = "USE [" + EscapeIdentifier(mandant.Database) + @"];
 
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
+
 IF(OBJECT_ID(N'tempdb..#BestellungenOhneRechnung')) IS NOT NULL
 BEGIN
 	DROP TABLE #BestellungenOhneRechnung;
@@ -598,7 +601,9 @@ JOIN
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tAuftragPosition.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
 ) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;";
+	AND Foo.RowNum = 1;
+
+COMMIT TRANSACTION;";
 					sqlCommand.CommandTimeout = 0;
 					sqlCommand.ExecuteNonQuery();
 				}
@@ -740,6 +745,8 @@ SCHLIESSEN SIE DIESES FENSTER UNTER KEINEN UMSTÄNDEN!" + Environment.NewLine);
 				using (var sqlCommand = sqlConnection.CreateCommand())
 				{
 					sqlCommand.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
 IF(OBJECT_ID(N'tempdb..#BestellungenOhneGutschriften')) IS NOT NULL
 BEGIN
 	DROP TABLE #BestellungenOhneGutschriften;
@@ -1015,7 +1022,9 @@ JOIN
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tAuftragPosition.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
 ) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;";
+	AND Foo.RowNum = 1;
+
+COMMIT TRANSACTION;";
 					sqlCommand.CommandTimeout = 0;
 					sqlCommand.ExecuteNonQuery();
 				}

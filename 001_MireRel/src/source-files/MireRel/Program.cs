@@ -490,6 +490,9 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
                     {
                         sqlCommandFix.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
 
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
+
 CREATE TABLE #BestellungenOhneRechnung
 (
 	kBestellung INT NOT NULL,
@@ -602,7 +605,9 @@ JOIN
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tbestellpos.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
 ) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;";
+	AND Foo.RowNum = 1;
+
+COMMIT TRANSACTION;";
                         sqlCommandFix.CommandTimeout = 0;
                         sqlCommandFix.ExecuteNonQuery();
                     }
@@ -740,6 +745,8 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
                     using (var sqlCommandFix = sqlConnection.CreateCommand())
                     {
                         sqlCommandFix.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
 CREATE TABLE #BestellungenOhneGutschriften
 (
 	kBestellung INT NOT NULL,
@@ -933,7 +940,9 @@ JOIN
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tbestellpos.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
 ) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;";
+	AND Foo.RowNum = 1;
+
+COMMIT TRANSACTION;";
                         sqlCommandFix.CommandTimeout = 0;
                         sqlCommandFix.ExecuteNonQuery();
                     }
