@@ -48,8 +48,8 @@ namespace DraveNex.Tests
                 OhneDatum(lauf.Bericht("Keine_Wawi_Rechnung_Betroffen")));
             Assert.Equal(new[] { "E;1;-2.00000000000000;0.00000000000000;22;AU-22;60;RE-60" }, OhneDatum(lauf.Bericht("VcsRechnung_manuell_pruefen")));
             // F hat zwei Wawi-Aufträge: der mit Rechnung gewinnt, da NULL in T-SQL als kleinster Wert sortiert
-            Assert.Equal(new[] { "F;1;-6.00000000000000;0.00000000000000;23;AU-23;61;RE-61", "J;1;0.00000000000000;-1.50000000000000;26;AU-26;63;RE-63" },
-                OhneDatum(lauf.Bericht("Rechnung_vorhanden_ohne_Gutschrift_Betroffen")));
+            Assert.Equal(new[] { "F;1;-6.00000000000000;0.00000000000000;23;AU-23;61;RE-61", "J;1;0.00000000000000;-1.50000000000000;26;AU-26;63;RE-63",
+                "K;1;-2.00000000000000;0.00000000000000;28;AU-28;63;RE-63" }, OhneDatum(lauf.Bericht("Rechnung_vorhanden_ohne_Gutschrift_Betroffen")));
             Assert.Equal(new[] { "G;1;0.00000000000000;-7.00000000000000;25;AU-25;62;RE-62;80" }, OhneDatum(lauf.Bericht("Gutschrift_vorhanden_manuell_pruefen")));
             Assert.Equal(new[] { "" }, Wawi.Abfrage("SELECT to_regclass('dbo.amazonpromotion_fix')::text"));
         }

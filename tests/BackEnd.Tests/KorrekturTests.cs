@@ -65,13 +65,14 @@ namespace DraveNex.Tests
                 return;
             }
 
-            Assert.Equal(new[] { "F;1;-6.00000000000000;0.00000000000000;23;AU-23;61;RE-61", "J;1;0.00000000000000;-1.50000000000000;26;AU-26;63;RE-63" },
-                BerichtTests.OhneDatum(lauf.Bericht("Rechnung_vorhanden_ohne_Gutschrift_Korrigiert")));
+            Assert.Equal(new[] { "F;1;-6.00000000000000;0.00000000000000;23;AU-23;61;RE-61", "J;1;0.00000000000000;-1.50000000000000;26;AU-26;63;RE-63",
+                "K;1;-2.00000000000000;0.00000000000000;28;AU-28;63;RE-63" }, BerichtTests.OhneDatum(lauf.Bericht("Rechnung_vorhanden_ohne_Gutschrift_Korrigiert")));
             var heute = DateTime.Now.ToString("yyyy-MM-dd");
             Assert.Equal(new[] { $"81;61;GU1;{(zeitpunkt == 'z' ? heute : "2024-03-11")};{adresse61}", $"82;63;GU2;{(zeitpunkt == 'z' ? heute : "2024-03-13")};{adresse63}" }, gutschriften);
-            Assert.Equal(new[] { "81;Promotion;6", "82;Promotion;1.5" }, Wawi.Abfrage("SELECT tgutschrift_kgutschrift, cstring, fvkpreis FROM dbo.tgutschriftpos ORDER BY 1"));
-            Assert.Equal(new[] { "5;-6;23;81", "6;-1.5;26;82" }, Wawi.Abfrage("SELECT kzahlung, fbetrag, kbestellung, kgutschrift FROM dbo.tzahlung WHERE kzahlung > 4 ORDER BY 1"));
-            Assert.Equal(new[] { "7;-6;0", "11;0;-1.5" }, Wawi.Abfrage(Amazon + "(7, 11) ORDER BY 1"));
+            // Rechnung 63 trägt J und K: eine Gutschrift und eine Zahlung über beide Promotions
+            Assert.Equal(new[] { "81;Promotion;6", "82;Promotion;3.5" }, Wawi.Abfrage("SELECT tgutschrift_kgutschrift, cstring, fvkpreis FROM dbo.tgutschriftpos ORDER BY 1"));
+            Assert.Equal(new[] { "5;-6;23;81", "6;-3.5;28;82" }, Wawi.Abfrage("SELECT kzahlung, fbetrag, kbestellung, kgutschrift FROM dbo.tzahlung WHERE kzahlung > 4 ORDER BY 1"));
+            Assert.Equal(new[] { "7;-6;0", "11;0;-1.5", "14;-2;0" }, Wawi.Abfrage(Amazon + "(7, 11, 14) ORDER BY 1"));
             if (programm == Programmlauf.QuasaTix)
             {
                 Assert.Equal(new[] { "1;501;Muster;K501", "2;503;Beispiel;K503" }, Wawi.Abfrage("SELECT krechnungsadresse, kkunde, cname, ckundennr FROM dbo.trechnungsadresse ORDER BY 1"));

@@ -78,7 +78,7 @@ namespace DraveNex.Tests
 
         /// <summary>
         /// Amazon-Aufträge für jeden Bericht: A ohne Settlement, B storniert, C/C2 ohne Wawi-Auftrag,
-        /// D/D2 ohne Rechnung, E VCS, F/J Rechnung ohne Gutschrift (F mit zwei Wawi-Aufträgen, einer ohne Rechnung),
+        /// D/D2 ohne Rechnung, E VCS, F/J/K Rechnung ohne Gutschrift (F mit zwei Wawi-Aufträgen, einer ohne Rechnung; J und K auf einer Rechnung),
         /// G mit Gutschrift, H ohne Abweichung, I vor 2021.
         /// </summary>
         public static void Beispieldaten(bool verkaufSchema)
@@ -92,13 +92,14 @@ INSERT INTO dbo.tfirma VALUES (1); INSERT INTO dbo.pf_user VALUES (1, 1); INSERT
 INSERT INTO dbo.pf_amazon_bestellung VALUES (1, 'A', 1, '2024-03-01', -1, 0), (2, 'B', 1, '2024-03-02', 0, 0), (3, 'C', 1, '2024-03-03', 0, 0),
   (4, 'C', 1, '2024-03-03', 0, 0), (5, 'D', 1, '2024-03-04', 0, 0), (6, 'E', 1, '2024-03-05', 0, 0), (7, 'F', 1, '2024-03-06', 0, 0),
   (8, 'G', 1, '2024-03-07', 0, 0), (9, 'H', 1, '2024-03-08', -2, 0), (10, 'I', 1, '2020-03-08', 0, 0), (11, 'J', 1, '2024-03-09', 0, 0),
-  (12, 'C2', 1, '2024-03-10', 0, 0), (13, 'D2', 1, '2024-03-11', 0, 0);
-INSERT INTO dbo.pf_amazon_bestellungpos SELECT k, k FROM generate_series(1, 13) k;
+  (12, 'C2', 1, '2024-03-10', 0, 0), (13, 'D2', 1, '2024-03-11', 0, 0), (14, 'K', 1, '2024-03-12', 0, 0);
+INSERT INTO dbo.pf_amazon_bestellungpos SELECT k, k FROM generate_series(1, 14) k;
 INSERT INTO dbo.pf_amazon_settlementpos VALUES ('B', 1, 'Order', 'Promotion', 'Principal', -5), ('C', 1, 'Order', 'Promotion', 'Principal', -3),
   ('C', 1, 'Order', 'Promotion', 'Shipping', -1), ('D', 1, 'Order', 'Promotion', 'Principal', -4), ('D', 1, 'Order', 'ItemPrice', 'Principal', 40),
   ('E', 1, 'Order', 'Promotion', 'Principal', -2), ('F', 1, 'Order', 'Promotion', 'Principal', -6), ('G', 1, 'Order', 'Promotion', 'Shipping', -7),
   ('H', 1, 'Order', 'Promotion', 'Principal', -2), ('I', 1, 'Order', 'Promotion', 'Principal', -9), ('J', 1, 'Order', 'Promotion', 'TaxDiscount', -1.5),
-  ('J', 1, 'Refund', 'Promotion', 'Principal', 8), ('C2', 1, 'Order', 'Promotion', 'Shipping', -2.5), ('D2', 1, 'Order', 'Promotion', 'Principal', -3);
+  ('J', 1, 'Refund', 'Promotion', 'Principal', 8), ('C2', 1, 'Order', 'Promotion', 'Shipping', -2.5), ('D2', 1, 'Order', 'Promotion', 'Principal', -3),
+  ('K', 1, 'Order', 'Promotion', 'Principal', -2);
 INSERT INTO dbo.tgutschrift (kgutschrift, krechnung, cgutschriftnr) VALUES (80, 62, 'GU-80');
 INSERT INTO dbo.tzahlung (kzahlung, fbetrag, kbestellung) VALUES (1, 45, 21), (2, 60, 23), (3, 24, 26), (4, 30, 27);");
 
@@ -109,11 +110,12 @@ INSERT INTO dbo.tzahlung (kzahlung, fbetrag, kbestellung) VALUES (1, 45, 21), (2
   (63, 'RE-63', '2024-03-13', 0, 503, 'K503', 'EUR', 1, 1, 1, 51, 'EUR', 1);
 INSERT INTO rechnung.trechnungadresse (krechnung, kkunde, cname, cort) VALUES (61, 501, 'Muster', 'Berlin'), (63, 503, 'Beispiel', 'Hamburg');
 INSERT INTO verkauf.tauftrag VALUES (20, 'AU-20', '2024-03-02', 1), (21, 'AU-21', '2024-03-04', 0), (22, 'AU-22', '2024-03-05', 0),
-  (23, 'AU-23', '2024-03-06', 0), (24, 'AU-24', '2024-03-09', 0), (25, 'AU-25', '2024-03-07', 0), (26, 'AU-26', '2024-03-09', 0), (27, 'AU-27', '2024-03-11', 0);
-INSERT INTO verkauf.tauftragrechnung VALUES (22, 60), (23, 61), (25, 62), (26, 63);
+  (23, 'AU-23', '2024-03-06', 0), (24, 'AU-24', '2024-03-09', 0), (25, 'AU-25', '2024-03-07', 0), (26, 'AU-26', '2024-03-09', 0), (27, 'AU-27', '2024-03-11', 0),
+  (28, 'AU-28', '2024-03-12', 0);
+INSERT INTO verkauf.tauftragrechnung VALUES (22, 60), (23, 61), (25, 62), (26, 63), (28, 63);
 INSERT INTO verkauf.tauftragposition (kauftrag, kamazonbestellungpos, ntype, fvknetto, fmwst, fanzahl, ksteuerklasse, ksteuerschluessel, ffaktor) VALUES
   (20, 2, 1, 42, 19, 1, 1, 3, 1), (21, 5, 1, 40, 19, 1, 1, 3, 1), (21, NULL, 2, 5, 7, 1, 2, 4, 1), (22, 6, 1, 30, 19, 1, 1, 3, 1),
-  (23, 7, 1, 60, 19, 1, 1, 3, 1), (24, 7, 1, 60, 19, 1, 1, 3, 1), (25, 8, 1, 70, 19, 1, 1, 3, 1), (26, 11, 1, 20, 19, 1, 1, 3, 1), (27, 13, 1, 30, 19, 1, 1, 3, 1);");
+  (23, 7, 1, 60, 19, 1, 1, 3, 1), (24, 7, 1, 60, 19, 1, 1, 3, 1), (25, 8, 1, 70, 19, 1, 1, 3, 1), (26, 11, 1, 20, 19, 1, 1, 3, 1), (27, 13, 1, 30, 19, 1, 1, 3, 1), (28, 14, 1, 25, 19, 1, 1, 3, 1);");
             }
             else
             {
@@ -121,10 +123,10 @@ INSERT INTO verkauf.tauftragposition (kauftrag, kamazonbestellungpos, ntype, fvk
   (63, 'RE-63', '2024-03-13', 503);
 INSERT INTO dbo.tbestellung SELECT v.*, 'EUR', 1, 1, 1, 880 + v.k, 51, 'EUR', 1 FROM (VALUES (20, 'AU-20', '2024-03-02'::timestamp, 1, NULL, 'A'),
   (21, 'AU-21', '2024-03-04', 0, NULL, 'A'), (22, 'AU-22', '2024-03-05', 0, 60, 'V'), (23, 'AU-23', '2024-03-06', 0, 61, 'A'), (24, 'AU-24', '2024-03-09', 0, NULL, 'A'),
-  (25, 'AU-25', '2024-03-07', 0, 62, 'A'), (26, 'AU-26', '2024-03-09', 0, 63, 'A'), (27, 'AU-27', '2024-03-11', 0, NULL, 'A')) AS v(k);
+  (25, 'AU-25', '2024-03-07', 0, 62, 'A'), (26, 'AU-26', '2024-03-09', 0, 63, 'A'), (27, 'AU-27', '2024-03-11', 0, NULL, 'A'), (28, 'AU-28', '2024-03-12', 0, 63, 'A')) AS v(k);
 INSERT INTO dbo.tbestellpos (tbestellung_kbestellung, kamazonbestellungpos, ntype, fvkpreis, fmwst, nanzahl) VALUES (20, 2, 1, 50, 19, 1),
   (21, 5, 1, 40, 19, 1), (21, NULL, 2, 5, 7, 1), (22, 6, 1, 30, 19, 1), (23, 7, 1, 60, 19, 1), (24, 7, 1, 60, 19, 1), (25, 8, 1, 70, 19, 1),
-  (26, 11, 1, 20, 19, 1), (26, NULL, 2, 4, 19, 1), (27, 13, 1, 30, 19, 1);");
+  (26, 11, 1, 20, 19, 1), (26, NULL, 2, 4, 19, 1), (27, 13, 1, 30, 19, 1), (28, 14, 1, 25, 19, 1);");
             }
         }
 

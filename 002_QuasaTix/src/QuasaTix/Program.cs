@@ -851,14 +851,14 @@ BEGIN
 	DECLARE @kRechnungsAdresse INT = 0;
 
 	SELECT 
-		@kBestellung = #BestellungenOhneGutschriften.kBestellung,
-		@kFirma = #BestellungenOhneGutschriften.kFirma,
-		@dErstellt = #BestellungenOhneGutschriften.dErstellt,
-		@fVKPreis = #BestellungenOhneGutschriften.fPromotion,
-		@fVKNetto = #BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100)),
-		@fMwSt = #BestellungenOhneGutschriften.fMwSt,
-		@fVKPreisGutschrift = #BestellungenOhneGutschriften.fPromotion * -1,
-		@fVKNettoGutschrift = (#BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100))) * -1
+		@kBestellung = MAX(#BestellungenOhneGutschriften.kBestellung),
+		@kFirma = MAX(#BestellungenOhneGutschriften.kFirma),
+		@dErstellt = MAX(#BestellungenOhneGutschriften.dErstellt),
+		@fVKPreis = SUM(#BestellungenOhneGutschriften.fPromotion),
+		@fVKNetto = SUM(#BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100))),
+		@fMwSt = MAX(#BestellungenOhneGutschriften.fMwSt),
+		@fVKPreisGutschrift = SUM(#BestellungenOhneGutschriften.fPromotion) * -1,
+		@fVKNettoGutschrift = SUM(#BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100))) * -1
 	FROM #BestellungenOhneGutschriften 
 	WHERE #BestellungenOhneGutschriften.kRechnung = @kRechnung;		
 
@@ -941,8 +941,8 @@ BEGIN
 		@kZahlung AS kZahlung,
 		'Amazon' AS cName,
 		@dErstellt,
-		#BestellungenOhneGutschriften.fPromotion,
-		#BestellungenOhneGutschriften.kBestellung,
+		SUM(#BestellungenOhneGutschriften.fPromotion),
+		MAX(#BestellungenOhneGutschriften.kBestellung),
 		@kBenutzer,
 		0 AS nAnzahlung,
 		'Promotion-Autokorrektur' AS cHinweis,

@@ -817,14 +817,14 @@ BEGIN
 	DECLARE @fVKNettoGutschrift DECIMAL(25,13) = 0;
 
 	SELECT 
-		@kBestellung = #BestellungenOhneGutschriften.kBestellung,
-		@kFirma = #BestellungenOhneGutschriften.kFirma,
-		@dErstellt = #BestellungenOhneGutschriften.dErstellt,
-		@fVKPreis = #BestellungenOhneGutschriften.fPromotion,
-		@fVKNetto = #BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100)),
-		@fMwSt = #BestellungenOhneGutschriften.fMwSt,
-		@fVKPreisGutschrift = #BestellungenOhneGutschriften.fPromotion * -1,
-		@fVKNettoGutschrift = (#BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100))) * -1
+		@kBestellung = MAX(#BestellungenOhneGutschriften.kBestellung),
+		@kFirma = MAX(#BestellungenOhneGutschriften.kFirma),
+		@dErstellt = MAX(#BestellungenOhneGutschriften.dErstellt),
+		@fVKPreis = SUM(#BestellungenOhneGutschriften.fPromotion),
+		@fVKNetto = SUM(#BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100))),
+		@fMwSt = MAX(#BestellungenOhneGutschriften.fMwSt),
+		@fVKPreisGutschrift = SUM(#BestellungenOhneGutschriften.fPromotion) * -1,
+		@fVKNettoGutschrift = SUM(#BestellungenOhneGutschriften.fPromotion / (1 + (#BestellungenOhneGutschriften.fMwSt / 100))) * -1
 	FROM #BestellungenOhneGutschriften 
 	WHERE #BestellungenOhneGutschriften.kRechnung = @kRechnung;		
 
@@ -835,7 +835,7 @@ BEGIN
 	-- Rechnungskorrektur anlegen
 	--
 	INSERT INTO dbo.tgutschrift(kGutschrift, kRechnung, kKunde, cGutschriftNr, fPreis, fMwSt, dErstellt, cWaehrung, fFaktor, kFirma, kSprache, kBenutzer, kRechnungsAdresse, kPlattform, cVersandlandWaehrung, fVersandlandWaehrungFaktor, cText)
-	SELECT @kGutschrift, trechnung.kRechnung, trechnung.tKunde_kKunde, @cGutschriftNr, 0, 0, @dErstellt, tBestellung.cWaehrung, tBestellung.fFaktor, tBestellung.kFirma, tBestellung.kSprache, @kBenutzer, tBestellung.kRechnungsAdresse, tBestellung.nPlatform, tBestellung.cVersandlandWaehrung, tBestellung.fVersandlandWaehrungFaktor,
+	SELECT TOP(1) @kGutschrift, trechnung.kRechnung, trechnung.tKunde_kKunde, @cGutschriftNr, 0, 0, @dErstellt, tBestellung.cWaehrung, tBestellung.fFaktor, tBestellung.kFirma, tBestellung.kSprache, @kBenutzer, tBestellung.kRechnungsAdresse, tBestellung.nPlatform, tBestellung.cVersandlandWaehrung, tBestellung.fVersandlandWaehrungFaktor,
 		'Rechnungskorrektur erstellt aufgrund von fehlender Promotion'
 	FROM dbo.trechnung
 	JOIN dbo.tBestellung ON trechnung.kRechnung = tBestellung.tRechnung_kRechnung
@@ -883,8 +883,8 @@ BEGIN
 		@kZahlung AS kZahlung,
 		'Amazon' AS cName,
 		@dErstellt,
-		#BestellungenOhneGutschriften.fPromotion,
-		#BestellungenOhneGutschriften.kBestellung,
+		SUM(#BestellungenOhneGutschriften.fPromotion),
+		MAX(#BestellungenOhneGutschriften.kBestellung),
 		@kBenutzer AS kBenutzer,
 		0 AS nAnzahlung,
 		'Promotion-Autokorrektur' AS cHinweis,
