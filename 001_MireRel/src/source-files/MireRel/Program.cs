@@ -793,7 +793,7 @@ SELECT TOP(1)
 	@kBenutzer = tbenutzer.kBenutzer
 FROM dbo.tbenutzer;
 
-DECLARE cRechnung CURSOR FOR
+DECLARE cRechnung CURSOR LOCAL FOR
 SELECT DISTINCT #BestellungenOhneGutschriften.kRechnung
 FROM #BestellungenOhneGutschriften
 WHERE #BestellungenOhneGutschriften.kRechnung > 0;
