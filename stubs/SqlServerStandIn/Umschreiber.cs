@@ -353,11 +353,10 @@ namespace DraveNex.StandIn
                     return "CLOSE " + Name(schliessen.Cursor.Name.Value) + ";\n";
                 case DeallocateCursorStatement _:
                 case SetCommandStatement _:
-                    // SET CONTEXT_INFO: der Stand-in hat keinen Trigger, der es liest
-                    return "";
                 case PredicateSetStatement _:
                 case BeginTransactionStatement _:
                 case CommitTransactionStatement _:
+                    // SET CONTEXT_INFO: der Stand-in hat keinen Trigger, der es liest;
                     // SET XACT_ABORT ON, BEGIN/COMMIT TRANSACTION: der DO-Block läuft schon als eine Transaktion
                     return "";
                 case ExecuteStatement ausfuehren:
