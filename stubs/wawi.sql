@@ -32,7 +32,7 @@ CREATE TABLE dbo.tgutschrift (kgutschrift int PRIMARY KEY, krechnung int, kkunde
 CREATE TABLE dbo.tgutschriftpos (kgutschriftpos serial PRIMARY KEY, tgutschrift_kgutschrift int NOT NULL, kartikel int, cstring varchar(255),
     cartnr varchar(255), fvkpreis numeric(25,13), fvknetto numeric(25,13), fmwst numeric(25,13), nanzahl numeric(25,13), frabatt numeric(25,13));
 
--- Schema der 001_MireRel
+-- Schema von MireRel
 CREATE TABLE dbo.tbestellung (kbestellung int PRIMARY KEY, cbestellnr varchar(60), derstellt timestamp, nstorno smallint NOT NULL DEFAULT 0,
     trechnung_krechnung int, ctype varchar(1), cwaehrung varchar(10), ffaktor numeric(25,13), kfirma int, ksprache int, krechnungsadresse int,
     nplatform int, cversandlandwaehrung varchar(10), fversandlandwaehrungfaktor numeric(25,13));
@@ -42,7 +42,7 @@ CREATE TABLE dbo.tbestellpos (kbestellpos serial PRIMARY KEY, tbestellung_kbeste
 CREATE TABLE dbo.tbestellungeckdaten (kbestellung int PRIMARY KEY, fwertbrutto numeric(25,13));
 CREATE TABLE dbo.trechnung (krechnung int PRIMARY KEY, crechnungsnr varchar(60), derstellt timestamp, tkunde_kkunde int);
 
--- Schema der 002_QuasaTix
+-- Schema von QuasaTix
 CREATE TABLE verkauf.tauftrag (kauftrag int PRIMARY KEY, cauftragsnr varchar(60), derstellt timestamp, nstorno smallint NOT NULL DEFAULT 0);
 CREATE TABLE verkauf.tauftragposition (kauftragposition serial PRIMARY KEY, kauftrag int NOT NULL, kartikel int, cartnr varchar(255),
     nreserviert smallint, cname varchar(255), chinweis varchar(2000), fanzahl numeric(25,13), feknetto numeric(25,13), fvknetto numeric(25,13),

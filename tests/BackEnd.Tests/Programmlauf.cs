@@ -12,8 +12,8 @@ namespace DraveNex.Tests
     /// </summary>
     public class Programmlauf
     {
-        public const string MireRel = "001_MireRel/src/source-files/MireRel/bin/{0}/net10.0/MireRel.dll";
-        public const string QuasaTix = "002_QuasaTix/src/QuasaTix/bin/{0}/net10.0/QuasaTix.dll";
+        public const string MireRel = "src/MireRel/bin/{0}/net10.0/MireRel.dll";
+        public const string QuasaTix = "src/QuasaTix/bin/{0}/net10.0/QuasaTix.dll";
 
         public static readonly string Wurzel = FindeWurzel();
 
