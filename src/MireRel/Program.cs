@@ -52,7 +52,7 @@ namespace DraveNex
                 {
                     Console.WriteLine();
                     Console.Write($"Bitte das Passwort für den Datenbanknutzer {profile.User} für den SQL-Server {profile.Server} eingeben: ");
-                    var user = Console.ReadLine();
+                    var password = Console.ReadLine();
 
                     List<Mandant> mandanten = new List<Mandant>();
 
@@ -60,7 +60,7 @@ namespace DraveNex
                     {
                         DataSource = profile.Server,
                         UserID = profile.User,
-                        Password = user,
+                        Password = password,
                         InitialCatalog = "master",
                     };
 
@@ -76,10 +76,7 @@ namespace DraveNex
                                 {
                                     while (reader.Read())
                                     {
-                                        var name = reader.GetString(0);
-                                        var database = reader.GetString(1);
-
-                                        mandanten.Add(new Mandant { Name = name, Database = database });
+                                        mandanten.Add(new Mandant { Name = reader.GetString(0), Database = reader.GetString(1) });
                                     }
                                 }
                             }
@@ -328,9 +325,9 @@ ORDER BY dErstellt, cOrderId;";
             // ===============================
             // Betroffene Bestellungen aber Bestellung storniert => manuelle Prüfung
             // ===============================
-            using (var sqlCommandOrderDoesntExists = sqlConnection.CreateCommand())
+            using (var sqlCommandAffected = sqlConnection.CreateCommand())
             {
-                sqlCommandOrderDoesntExists.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
+                sqlCommandAffected.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
 
 SELECT cOrderId, kUser, dErstellt, fFixUpItemPromotionDiscount, fFixUpShipPromotionDiscount, 
 	'Betroffen aber Bestellung storniert => manuelle Prüfung' AS cErklaerung 
@@ -340,7 +337,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 	AND kBestellung IS NOT NULL 
 	AND nBestellungStorno = 1
 ORDER BY dErstellt, cOrderId;";
-                using (var sqlDataReader = sqlCommandOrderDoesntExists.ExecuteReader())
+                using (var sqlDataReader = sqlCommandAffected.ExecuteReader())
                 {
                     if (sqlDataReader.HasRows)
                     {
@@ -463,9 +460,9 @@ ORDER BY dErstellt, cOrderId;";
         private static void BetroffenAberKeineRechnungErstellt(SqlConnection sqlConnection, Mandant mandant, string path)
         {
             var nBetroffen = 0;
-            using (var sqlCommandOrderDoesntExists = sqlConnection.CreateCommand())
+            using (var sqlCommandAffected = sqlConnection.CreateCommand())
             {
-                sqlCommandOrderDoesntExists.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
+                sqlCommandAffected.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
 
 SELECT COUNT(*) AS nAnzahl
 FROM dbo.AmazonPromotion_Fix
@@ -474,7 +471,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
       AND ISNULL(nBestellungStorno, 0) = 0
 	  AND kBestellung IS NOT NULL
       AND kRechnung IS NULL";
-                nBetroffen = (int)sqlCommandOrderDoesntExists.ExecuteScalar();
+                nBetroffen = (int)sqlCommandAffected.ExecuteScalar();
             }
 
             if (nBetroffen > 0)
@@ -590,8 +587,8 @@ CLOSE curs;
 DEALLOCATE curs;                    
 
 UPDATE dbo.pf_amazon_bestellung
-SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Foo.fFixupItemPromotionDiscount,
-	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Foo.fFixupShipPromotionDiscount
+SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Promotions.fFixupItemPromotionDiscount,
+	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Promotions.fFixupShipPromotionDiscount
 FROM dbo.pf_amazon_bestellung
 JOIN 
 (
@@ -604,8 +601,8 @@ JOIN
 	JOIN dbo.tbestellpos ON tbestellpos.tBestellung_kBestellung = #BestellungenOhneRechnung.kBestellung
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tbestellpos.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
-) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;
+) AS Promotions ON Promotions.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
+	AND Promotions.RowNum = 1;
 
 COMMIT TRANSACTION;";
                         sqlCommandFix.CommandTimeout = 0;
@@ -624,9 +621,9 @@ COMMIT TRANSACTION;";
         private static void ExportKeineRechnungErstellt(SqlConnection sqlConnection, Mandant mandant, string path, string name)
         {
 
-            using (var sqlCommandOrderDoesntExists = sqlConnection.CreateCommand())
+            using (var sqlCommandAffected = sqlConnection.CreateCommand())
             {
-                sqlCommandOrderDoesntExists.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
+                sqlCommandAffected.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
 
 SELECT cOrderId, kUser, dErstellt, fFixupItemPromotionDiscount, fFixupShipPromotionDiscount, kBestellung, cBestellNr,
        'Betroffen, noch keine Wawi-Rechnung erzeugt' AS cErklaerung
@@ -637,7 +634,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 	  AND kBestellung IS NOT NULL
       AND kRechnung IS NULL
 ORDER BY dErstellt, cOrderId;";
-                using (var sqlDataReader = sqlCommandOrderDoesntExists.ExecuteReader())
+                using (var sqlDataReader = sqlCommandAffected.ExecuteReader())
                 {
                     if (sqlDataReader.HasRows)
                     {
@@ -704,9 +701,9 @@ ORDER BY dErstellt, cOrderId;";
         private static void BetroffenRechnungOhneGutschrift(SqlConnection sqlConnection, Mandant mandant, string path)
         {
             var nBetroffen = 0;
-            using (var sqlCommandOrderDoesntExists = sqlConnection.CreateCommand())
+            using (var sqlCommandAffected = sqlConnection.CreateCommand())
             {
-                sqlCommandOrderDoesntExists.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
+                sqlCommandAffected.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
 
 SELECT COUNT(*) AS nAnzahl
 FROM dbo.AmazonPromotion_Fix
@@ -717,7 +714,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
       AND kGutschrift IS NULL
 	  AND kBestellung IS NOT NULL
 	  AND ISNULL(AmazonPromotion_Fix.nIstVcs, 0) = 0";
-                nBetroffen = (int)sqlCommandOrderDoesntExists.ExecuteScalar();
+                nBetroffen = (int)sqlCommandAffected.ExecuteScalar();
             }
 
             if (nBetroffen > 0)
@@ -727,7 +724,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 
                 if (keyInfo.Key == ConsoleKey.J)
                 {
-                    var nIsVcs = 1;
+                    var nJetzigerZeitpunkt = 1;
                     Console.Write($"{Environment.NewLine}Soll die Rechnungskorrektur zum jetzigen Zeitpunkt erstellt werden? (Z){Environment.NewLine}Oder zum Zeitpunkt der Rechnungserstellung (R){Environment.NewLine}Ein Abbruch erfolgt mit (N)");
                     var keyInfoSelection = Console.ReadKey().Key;
                     if (keyInfoSelection == ConsoleKey.N)
@@ -736,7 +733,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
                     }
                     if (keyInfoSelection == ConsoleKey.R)
                     {
-                        nIsVcs = 0;
+                        nJetzigerZeitpunkt = 0;
                     }
 
 
@@ -767,7 +764,7 @@ INSERT INTO #BestellungenOhneGutschriften (kBestellung, kRechnung, kUser, kFirma
 		tfirma.kFirma,
 		AmaPromotion.fFixupItemPromotionDiscount + AmaPromotion.fFixupShipPromotionDiscount AS fPromotion,
 		ISNULL(PosMwst.fMwSt, 0),
-		CASE WHEN 1 = {nIsVcs} THEN GETDATE() ELSE trechnung.dErstellt END AS dErstellt
+		CASE WHEN 1 = {nJetzigerZeitpunkt} THEN GETDATE() ELSE trechnung.dErstellt END AS dErstellt
 	FROM dbo.AmazonPromotion_Fix AS AmaPromotion
 	JOIN dbo.pf_user ON pf_user.kUser = AmaPromotion.kUser
 	JOIN dbo.tfirma ON tfirma.kFirma = pf_user.kFirma
@@ -911,8 +908,8 @@ CLOSE cRechnung;
 DEALLOCATE cRechnung;
 
 UPDATE dbo.pf_amazon_bestellung
-SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Foo.fFixupItemPromotionDiscount,
-	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Foo.fFixupShipPromotionDiscount
+SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Promotions.fFixupItemPromotionDiscount,
+	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Promotions.fFixupShipPromotionDiscount
 FROM dbo.pf_amazon_bestellung
 JOIN 
 (
@@ -939,8 +936,8 @@ JOIN
 	JOIN dbo.tbestellpos ON tbestellpos.tBestellung_kBestellung = AmazonPromotions.kBestellung
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tbestellpos.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
-) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;
+) AS Promotions ON Promotions.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
+	AND Promotions.RowNum = 1;
 
 COMMIT TRANSACTION;";
                         sqlCommandFix.CommandTimeout = 0;
