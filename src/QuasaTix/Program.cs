@@ -48,9 +48,9 @@ namespace DraveNex
 			Console.WriteLine("Version: 1.4");
 			Console.WriteLine();
 
-			foreach (WawiProfile Profil in WawiProfile.ReadAll())
+			foreach (WawiProfile profil in WawiProfile.ReadAll())
 			{
-				Console.WriteLine("Wawi-Profil: " + Profil.Name);
+				Console.WriteLine("Wawi-Profil: " + profil.Name);
 				Console.Write("Sollen in diesem Profil Amazon-Rabattaktionen (Amazon-Promotions) korrigiert werden? (J/N)");
 				var korrigierenTaste = Console.ReadKey();
 				if (korrigierenTaste.Key != ConsoleKey.J)
@@ -61,13 +61,13 @@ namespace DraveNex
 				}
 
 				Console.WriteLine();
-				Console.Write("Bitte das Passwort für den Datenbanknutzer " + Profil.User + " für den SQL-Server " + Profil.Server + " eingeben: ");
+				Console.Write("Bitte das Passwort für den Datenbanknutzer " + profil.User + " für den SQL-Server " + profil.Server + " eingeben: ");
 				string passwort = Console.ReadLine();
 				List<Mandant> mandanten = new List<Mandant>();
 				SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
 				{
-					DataSource = Profil.Server,
-					UserID = Profil.User,
+					DataSource = profil.Server,
+					UserID = profil.User,
 					Password = passwort,
 					InitialCatalog = "master"
 				};
@@ -85,10 +85,7 @@ namespace DraveNex
 							{
 								while (reader.Read())
 								{
-									string mname = reader.GetString(0);
-									string db = reader.GetString(1);
-
-									mandanten.Add(new Mandant { Name = mname, Database = db });
+									mandanten.Add(new Mandant { Name = reader.GetString(0), Database = reader.GetString(1) });
 								}
 							}
 						}
@@ -356,8 +353,8 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 
 			Console.Write($@"{Environment.NewLine}Sollen im Mandant {mandant.Name} {anzahl} Amazon-Rabattaktionen (Amazon-Promotions) in Amazon-Bestellungen korrigiert werden? (J/N)
 Die CYLATRO-Wawi Aufträge wurden noch nicht erstellt. Dadurch werden bei den Amazon-Bestellungen die Promotions angelegt und die CYLATRO-Wawi-Aufträge werden mit den Promotions im normalen CYLATRO-Wawi-Proozess angelegt.");
-			var ex5Key = Console.ReadKey();
-			if (ex5Key.Key == ConsoleKey.J)
+			var korrigierenTaste = Console.ReadKey();
+			if (korrigierenTaste.Key == ConsoleKey.J)
 			{
 				Console.Write(Environment.NewLine + @"Dies kann einige Augenblicke in Anspruch nehmen. 
 SCHLIESSEN SIE DIESES FENSTER UNTER KEINEN UMSTÄNDEN!" + Environment.NewLine);
@@ -459,8 +456,8 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 
 			Console.Write($@"{Environment.NewLine}Sollen im Mandant {mandant.Name} {anzahl} Amazon-Rabattaktionen (Amazon-Promotions) in Aufträgen korrigiert werden? (J/N) 
 Es wurde noch keine Rechnung erstellt, die Aufträge werden korrigiert.");
-			var ex4Key = Console.ReadKey();
-			if (ex4Key.Key == ConsoleKey.J)
+			var korrigierenTaste = Console.ReadKey();
+			if (korrigierenTaste.Key == ConsoleKey.J)
 			{
 				Console.Write(Environment.NewLine + @"Dies kann einige Augenblicke in Anspruch nehmen. 
 SCHLIESSEN SIE DIESES FENSTER UNTER KEINEN UMSTÄNDEN!" + Environment.NewLine);
@@ -586,8 +583,8 @@ EXEC Verkauf.spAuftragEckdatenBerechnen @Auftrag = @auftrag;
 
 
 UPDATE dbo.pf_amazon_bestellung
-SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Foo.fFixupItemPromotionDiscount,
-	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Foo.fFixupShipPromotionDiscount
+SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Promotions.fFixupItemPromotionDiscount,
+	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Promotions.fFixupShipPromotionDiscount
 FROM dbo.pf_amazon_bestellung
 JOIN 
 (
@@ -600,8 +597,8 @@ JOIN
 	JOIN Verkauf.tAuftragPosition ON tAuftragPosition.kAuftrag = #BestellungenOhneRechnung.kBestellung
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tAuftragPosition.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
-) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;
+) AS Promotions ON Promotions.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
+	AND Promotions.RowNum = 1;
 
 COMMIT TRANSACTION;";
 					sqlCommand.CommandTimeout = 0;
@@ -721,22 +718,22 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 
 			Console.Write($@"{Environment.NewLine}Sollen im Mandant {mandant.Name} {anzahl} Amazon-Rabattaktionen (Amazon-Promotions) mit Rechnungskorrekturen korrigiert werden? (J/N) 
 Es sind bereits Rechnungen vorhanden, um die Amazon-Rabattaktionen (Amazon-Promotions) zu korrigieren werden Rechnungskorrekturen erstellt.");
-			var ex3Key = Console.ReadKey();
-			if (ex3Key.Key == ConsoleKey.J)
+			var korrigierenTaste = Console.ReadKey();
+			if (korrigierenTaste.Key == ConsoleKey.J)
 			{
-				int rechnungszeitpunkt = 1;
+				int jetzigerZeitpunkt = 1;
 
 				Console.Write(Environment.NewLine + @"Soll die Rechnungskorrektur zum jetzigen Zeitpunkt erstellt werden? (Z)
 Oder zum Zeitpunkt der Rechnungserstellung (R)
 Ein Abbruch erfolgt mit (N)" + Environment.NewLine);
-				var sdf = Console.ReadKey();
-				if (sdf.Key == ConsoleKey.N)
+				var zeitpunktTaste = Console.ReadKey();
+				if (zeitpunktTaste.Key == ConsoleKey.N)
 				{
 					return;
 				}
-				else if (sdf.Key == ConsoleKey.R)
+				else if (zeitpunktTaste.Key == ConsoleKey.R)
 				{
-					rechnungszeitpunkt = 0;
+					jetzigerZeitpunkt = 0;
 				}
 
 				Console.Write(Environment.NewLine + @"Dies kann einige Augenblicke in Anspruch nehmen. 
@@ -800,7 +797,7 @@ INSERT INTO #BestellungenOhneGutschriften (kBestellung, kRechnung, kUser, kFirma
 		tfirma.kFirma,
 		AmaPromotion.fFixupItemPromotionDiscount + AmaPromotion.fFixupShipPromotionDiscount AS fPromotion,
 		ISNULL(PosMwst.fMwSt, 0),
-		CASE WHEN 1 = {rechnungszeitpunkt} THEN GETDATE() ELSE trechnung.dErstellt END AS dErstellt
+		CASE WHEN 1 = {jetzigerZeitpunkt} THEN GETDATE() ELSE trechnung.dErstellt END AS dErstellt
 	FROM dbo.AmazonPromotion_Fix AS AmaPromotion
 	JOIN dbo.pf_user ON pf_user.kUser = AmaPromotion.kUser
 	JOIN dbo.tfirma ON tfirma.kFirma = pf_user.kFirma
@@ -993,8 +990,8 @@ SELECT #Zahlungen.kZahlung,
 FROM #Zahlungen;
 
 UPDATE dbo.pf_amazon_bestellung
-SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Foo.fFixupItemPromotionDiscount,
-	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Foo.fFixupShipPromotionDiscount
+SET pf_amazon_bestellung.fItemPromotionDiscount = pf_amazon_bestellung.fItemPromotionDiscount + Promotions.fFixupItemPromotionDiscount,
+	pf_amazon_bestellung.fShipPromotionDiscount = pf_amazon_bestellung.fShipPromotionDiscount + Promotions.fFixupShipPromotionDiscount
 FROM dbo.pf_amazon_bestellung
 JOIN 
 (
@@ -1021,8 +1018,8 @@ JOIN
 	JOIN Verkauf.tAuftragPosition ON tAuftragPosition.kAuftrag = AmazonPromotions.kBestellung
 	JOIN dbo.pf_amazon_bestellungpos ON pf_amazon_bestellungpos.kAmazonBestellungPos = tAuftragPosition.kAmazonBestellungPos
 	JOIN dbo.pf_amazon_bestellung ON pf_amazon_bestellung.kAmazonBestellung = pf_amazon_bestellungpos.kAmazonBestellung
-) AS Foo ON Foo.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
-	AND Foo.RowNum = 1;
+) AS Promotions ON Promotions.kAmazonBestellung = pf_amazon_bestellung.kAmazonBestellung
+	AND Promotions.RowNum = 1;
 
 COMMIT TRANSACTION;";
 					sqlCommand.CommandTimeout = 0;
@@ -1079,7 +1076,6 @@ ORDER BY dErstellt, cOrderId;";
 
 		private static void BetroffenAberGutschriftVorhanden(SqlConnection sqlConnection, Mandant mandant, String path)
 		{
-			int nAnzahl = 0;
 			using (var sqlCommand = sqlConnection.CreateCommand())
 			{
 				sqlCommand.CommandText = "USE [" + EscapeIdentifier(mandant.Database) + @"];
@@ -1108,7 +1104,6 @@ ORDER BY dErstellt, cOrderId;";
 
 						while (reader.Read())
 						{
-							nAnzahl++;
 							var text = string.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}", reader.GetValue(0), reader.GetValue(1), reader.GetValue(2), reader.GetValue(3), reader.GetValue(4), reader.GetValue(5), reader.GetValue(6), reader.GetValue(7), reader.GetValue(8), reader.GetValue(9), reader.GetValue(10), Environment.NewLine);
 							Byte[] bytes = Encoding.Default.GetBytes(text);
 							fileWriter.Write(bytes, 0, bytes.Length);
