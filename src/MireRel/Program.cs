@@ -729,6 +729,7 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
                     var keyInfoSelection = Console.ReadKey().Key;
                     if (keyInfoSelection == ConsoleKey.N)
                     {
+                        ExportRechnungOhneGutschrift(sqlConnection, mandant, path, "Rechnung_vorhanden_ohne_Gutschrift_Betroffen");
                         return;
                     }
                     if (keyInfoSelection == ConsoleKey.R)

@@ -729,6 +729,7 @@ Ein Abbruch erfolgt mit (N)" + Environment.NewLine);
 				var zeitpunktTaste = Console.ReadKey();
 				if (zeitpunktTaste.Key == ConsoleKey.N)
 				{
+					ExportRechnungOhneGutschrift(sqlConnection, mandant, path, "Rechnung_vorhanden_ohne_Gutschrift_Betroffen");
 					return;
 				}
 				else if (zeitpunktTaste.Key == ConsoleKey.R)

@@ -57,16 +57,18 @@ namespace DraveNex.Tests
 
             var lauf = new Programmlauf(programm, BerichtTests.Tasten("nnj" + zeitpunkt));
 
+            // Der Abbruch mit N korrigiert nichts, nennt die Rechnungen aber im Bericht _Betroffen
+            Assert.Equal(new[] { "F;1;-6.00000000000000;0.00000000000000;23;AU-23;61;RE-61", "J;1;0.00000000000000;-1.50000000000000;26;AU-26;63;RE-63",
+                "K;1;-2.00000000000000;0.00000000000000;28;AU-28;63;RE-63" },
+                BerichtTests.OhneDatum(lauf.Bericht(zeitpunkt == 'n' ? "Rechnung_vorhanden_ohne_Gutschrift_Betroffen" : "Rechnung_vorhanden_ohne_Gutschrift_Korrigiert")));
             var gutschriften = Wawi.Abfrage("SELECT kgutschrift, krechnung, cgutschriftnr, to_char(derstellt, 'YYYY-MM-DD'), krechnungsadresse FROM dbo.tgutschrift WHERE kgutschrift > 80 ORDER BY 1");
             if (zeitpunkt == 'n')
             {
-                Assert.DoesNotContain(lauf.Berichte, b => b.StartsWith("Rechnung_vorhanden_ohne_Gutschrift"));
+                Assert.DoesNotContain("Rechnung_vorhanden_ohne_Gutschrift_Korrigiert", lauf.Berichte);
                 Assert.Empty(gutschriften);
                 return;
             }
 
-            Assert.Equal(new[] { "F;1;-6.00000000000000;0.00000000000000;23;AU-23;61;RE-61", "J;1;0.00000000000000;-1.50000000000000;26;AU-26;63;RE-63",
-                "K;1;-2.00000000000000;0.00000000000000;28;AU-28;63;RE-63" }, BerichtTests.OhneDatum(lauf.Bericht("Rechnung_vorhanden_ohne_Gutschrift_Korrigiert")));
             var heute = DateTime.Now.ToString("yyyy-MM-dd");
             Assert.Equal(new[] { $"81;61;GU1;{(zeitpunkt == 'z' ? heute : "2024-03-11")};{adresse61}", $"82;63;GU2;{(zeitpunkt == 'z' ? heute : "2024-03-13")};{adresse63}" }, gutschriften);
             // Rechnung 63 trägt J und K: eine Gutschrift und eine Zahlung über beide Promotions
