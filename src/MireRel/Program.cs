@@ -99,6 +99,7 @@ namespace DraveNex
 
                                 string path = Path.Combine(basePath, StripInvalidFileNameChars(mandant.Name, ""));
                                 CreatePathIfNotExists(path);
+                                var vorhandeneDateien = Directory.GetFiles(path);
 
                                 try
                                 {
@@ -244,7 +245,7 @@ ORDER BY Orders.dErstellt, Orders.cOrderId, Settlements.cOrderID;";
                                     // ==================
                                     DropFixTable(sqlConnection, mandant);
 
-                                    if (!Directory.Exists(path) || !Directory.GetFiles(path).Any())
+                                    if (!Directory.Exists(path) || !Directory.GetFiles(path).Except(vorhandeneDateien).Any())
                                     {
                                         Console.WriteLine("Dieser Mandant ist nicht von dem Problem betroffen.");
                                         continue;

@@ -101,6 +101,7 @@ namespace DraveNex
 
 								var pathMandant = Path.Combine(path, StripInvalidFileNameChars(m.Name, ""));
 								CreatePathIfNotExists(pathMandant);
+								var vorhandeneDateien = Directory.GetFiles(pathMandant);
 
 								try
 								{
@@ -216,7 +217,7 @@ ORDER BY Orders.dErstellt, Orders.cOrderId, Settlements.cOrderID;";
 									BetroffenAberGutschriftVorhanden(sqlConnection, m, pathMandant);
 
 									DropFixTable(sqlConnection, m);
-									if (!Directory.Exists(pathMandant) || !Directory.GetFiles(pathMandant).Any())
+									if (!Directory.Exists(pathMandant) || !Directory.GetFiles(pathMandant).Except(vorhandeneDateien).Any())
 									{
 										Console.WriteLine("Der Mandant ist nicht von diesem Problem betroffen");
 									}

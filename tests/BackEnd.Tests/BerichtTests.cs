@@ -15,17 +15,20 @@ namespace DraveNex.Tests
         }
 
         [Theory]
-        [InlineData(Programmlauf.MireRel)]
-        [InlineData(Programmlauf.QuasaTix)]
-        public void MandantOhneAbweichungIstNichtBetroffen(string programm)
+        [InlineData(Programmlauf.MireRel, false)]
+        [InlineData(Programmlauf.QuasaTix, false)]
+        // Berichte eines früheren Laufs im Ordner machen den Mandanten nicht betroffen
+        [InlineData(Programmlauf.MireRel, true)]
+        [InlineData(Programmlauf.QuasaTix, true)]
+        public void MandantOhneAbweichungIstNichtBetroffen(string programm, bool fruehererLauf)
         {
             Wawi.Beispieldaten(programm == Programmlauf.QuasaTix);
             Wawi.Ausfuehren("DELETE FROM dbo.pf_amazon_bestellung WHERE coriginalorderid <> 'H'");
 
-            var lauf = new Programmlauf(programm, Tasten(""));
+            var lauf = new Programmlauf(programm, Tasten(""), fruehererLauf ? "Keine_Settlementdaten_eazybusiness_1.3.2024 8-0-0.csv" : null);
 
             Assert.Matches("(Dieser|Der) Mandant ist nicht von (dem|diesem) Problem betroffen", lauf.Ausgabe);
-            Assert.Empty(lauf.Berichte);
+            Assert.Equal(fruehererLauf ? new[] { "Keine_Settlementdaten" } : new string[0], lauf.Berichte);
             Assert.Equal(new[] { "" }, Wawi.Abfrage("SELECT to_regclass('dbo.amazonpromotion_fix')::text"));
         }
 

@@ -30,10 +30,17 @@ namespace DraveNex.Tests
             return berichte[name].Skip(1).ToArray();
         }
 
-        public Programmlauf(string programm, string tasten)
+        /// <param name="fruehererBericht">Name eines Berichts, der von einem früheren Lauf schon im Ordner des Mandanten liegt.</param>
+        public Programmlauf(string programm, string tasten, string fruehererBericht = null)
         {
             var home = Path.Combine(Path.GetTempPath(), "backend-test-" + Guid.NewGuid().ToString("N"));
+            var ordner = Path.Combine(home, "Desktop", "Amazon Promotion", "Standard");
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
+            if (fruehererBericht != null)
+            {
+                Directory.CreateDirectory(ordner);
+                File.WriteAllText(Path.Combine(ordner, fruehererBericht), "cOrderId" + Environment.NewLine);
+            }
             var konfiguration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var dll = Path.Combine(Wurzel, string.Format(programm, konfiguration));
 
@@ -59,7 +66,6 @@ namespace DraveNex.Tests
                 Ausgabe = lesen.Result;
             }
 
-            var ordner = Path.Combine(home, "Desktop", "Amazon Promotion", "Standard");
             foreach (var datei in Directory.Exists(ordner) ? Directory.GetFiles(ordner) : new string[0])
             {
                 berichte[Path.GetFileName(datei).Split("_eazybusiness_")[0]] = File.ReadAllLines(datei);
