@@ -491,6 +491,11 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
 SET XACT_ABORT ON;
 BEGIN TRANSACTION;
 
+IF(OBJECT_ID(N'tempdb..#BestellungenOhneRechnung')) IS NOT NULL
+BEGIN
+	DROP TABLE #BestellungenOhneRechnung;
+END
+
 CREATE TABLE #BestellungenOhneRechnung
 (
 	kBestellung INT NOT NULL,
@@ -746,6 +751,11 @@ WHERE (fFixupItemPromotionDiscount < 0 OR fFixupShipPromotionDiscount < 0)
                         sqlCommandFix.CommandText = $@"USE [{EscapeIdentifier(mandant.Database)}];
 SET XACT_ABORT ON;
 BEGIN TRANSACTION;
+IF(OBJECT_ID(N'tempdb..#BestellungenOhneGutschriften')) IS NOT NULL
+BEGIN
+	DROP TABLE #BestellungenOhneGutschriften;
+END
+
 CREATE TABLE #BestellungenOhneGutschriften
 (
 	kBestellung INT NOT NULL,
